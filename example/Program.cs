@@ -1,13 +1,16 @@
 using Manager.CameraHandlers;
+using Manager.PaparaQRHandlers;
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 
 namespace Example
 {
     /// <summary>
-    /// Plays the host's part: runs the Logitech camera, then the Canon camera, and prints each result.
+    /// Plays the host's part: runs the Logitech camera, then the Canon camera, and prints each result;
+    /// given an amount and a reference, it then asks for a Papara QR payment and validates it.
     /// </summary>
     internal static class Program
     {
@@ -20,7 +23,7 @@ namespace Example
         {
             if (args.Length < 3)
             {
-                Console.WriteLine("Usage: Example.exe <iso> <whiteBalance> <exposureCompensation>");
+                Console.WriteLine("Usage: Example.exe <iso> <whiteBalance> <exposureCompensation> [<amount> <referenceId>]");
                 return 1;
             }
 
@@ -49,6 +52,14 @@ namespace Example
             Print("Canon TakePhoto", canon.TakePhoto(true));
             Print("Canon StopLiveView", canon.StopLiveView());
             Print("Canon Disconnect", canon.Disconnect());
+
+            if (args.Length >= 5)
+            {
+                var payment = PaparaQRHandler.Payment(decimal.Parse(args[3], CultureInfo.InvariantCulture), args[4], "Photo").Result;
+                Console.WriteLine($"Papara Payment: Success={payment.Success} QR={payment.QR} Message={payment.Message}");
+                var validation = PaparaQRHandler.Validate(args[4]).Result;
+                Console.WriteLine($"Papara Validate: Success={validation.Success} Message={validation.Message}");
+            }
             return 0;
         }
     }

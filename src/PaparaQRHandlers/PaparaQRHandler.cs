@@ -9,6 +9,11 @@ namespace Manager.PaparaQRHandlers
 {
     public static class PaparaQRHandler
     {
+        /// <summary>
+        /// The QR payments address: PAPARA_QR_URL when it is set, read at each call, else Papara's own.
+        /// </summary>
+        private static string PaymentsUrl => Environment.GetEnvironmentVariable("PAPARA_QR_URL") ?? "https://merchant-api.papara.com/qrpayments";
+
         #region Create
 
         /// <summary>
@@ -38,7 +43,7 @@ namespace Manager.PaparaQRHandlers
                     httpClient.Timeout = TimeSpan.FromSeconds(3);
                     httpClient.DefaultRequestHeaders.Add("ApiKey", "YOUR_API_KEY");
 
-                    var response = await httpClient.PostAsync("https://merchant-api.papara.com/qrpayments", httpContent);
+                    var response = await httpClient.PostAsync(PaymentsUrl, httpContent);
 
                     if(response.IsSuccessStatusCode)
                     {
@@ -92,18 +97,42 @@ namespace Manager.PaparaQRHandlers
 
         #region Validate
 
+        /// <summary>
+        /// Asks the service whether the payment is paid. Never throws: Success is true only for a
+        /// success status, and any failure comes back with the exception or status code in Message.
+        /// </summary>
         public static async Task<PaparaQRResult> Validate(string referenceId)
         {
+            PaparaQRResult responseObj = new PaparaQRResult();
+
             try
             {
-                // Both paths return null rather than a PaparaQRResult, so callers must check for
-                // null before reading Success.
-                return null;
+                using (var httpClient = new HttpClient())
+                {
+                    httpClient.Timeout = TimeSpan.FromSeconds(3);
+                    httpClient.DefaultRequestHeaders.Add("ApiKey", "YOUR_API_KEY");
+
+                    var response = await httpClient.GetAsync(PaymentsUrl + "?referenceId=" + Uri.EscapeDataString(referenceId));
+
+                    if(response.IsSuccessStatusCode)
+                    {
+                        responseObj.Success = true;
+                        responseObj.Message = "Payment: " + referenceId + "\n" + "Payment is paid.";
+                    }
+                    else
+                    {
+                        responseObj.Success = false;
+                        responseObj.Message = String.Format("PaparaQR doğrulanamadı. Status Code: {0}", response.StatusCode);
+                    }
+                }
             }
-            catch(Exception)
+            catch(Exception ex)
             {
-                return null;
+                responseObj.Success = false;
+                responseObj.Message = "PaparaQR Hata: " + ex.Message;
             }
+
+            return responseObj;
         }
 
         #endregion
