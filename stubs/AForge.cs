@@ -75,8 +75,6 @@ namespace AForge.Video.DirectShow
 
         public void Start()
         {
-            if (IsRunning)
-                return;
             _stop = false;
             _thread = new Thread(() =>
             {
