@@ -51,6 +51,7 @@ namespace Manager.Tests
             var photoTaken = new ManualResetEventSlim();
             System.Action<string> onPhotoTaken = path => { taken = path; photoTaken.Set(); };
             logitech.OnPhotoTaken += onPhotoTaken;
+            System.Action<Bitmap> onFrame = null;
             try
             {
                 var connected = logitech.Connect();
@@ -71,11 +72,25 @@ namespace Manager.Tests
                 File.Delete(taken);
 
                 Assert.True(logitech.StopLiveView().Success);
+
+                // Live view started again delivers each frame once: the handler stops it at its
+                // first frame, and the capture thread ends after that frame.
+                while (logitech.StopLiveView().Success) Thread.Sleep(50);
+                int frames = 0;
+                var frameReceived = new ManualResetEventSlim();
+                onFrame = frame => { frames++; logitech.StopLiveView(); frameReceived.Set(); };
+                logitech.OnFrameReceived += onFrame;
+                Assert.True(logitech.StartLiveView().Success);
+                Assert.True(frameReceived.Wait(5000));
+                while (logitech.StopLiveView().Success) Thread.Sleep(50);
+                Assert.Equal(1, frames);
+
                 Assert.True(logitech.Disconnect().Success);
             }
             finally
             {
                 logitech.OnPhotoTaken -= onPhotoTaken;
+                logitech.OnFrameReceived -= onFrame;
             }
         }
 

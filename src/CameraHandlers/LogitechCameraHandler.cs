@@ -17,6 +17,7 @@ namespace Manager.CameraHandlers
 
         private VideoCaptureDevice _videoDevice;
         private FilterInfoCollection _videoDevices;
+        private NewFrameEventHandler _liveViewHandler;
 
         public event Action<Bitmap> OnFrameReceived;
         public event Action<string> OnPhotoTaken;
@@ -110,14 +111,17 @@ namespace Manager.CameraHandlers
                 try
                 {
                     // The frame is cloned and the clone is disposed right after the event returns.
-                    // Subscribers must copy the bitmap if they want to keep it.
-                    _videoDevice.NewFrame += (sender, eventArgs) =>
+                    // Subscribers must copy the bitmap if they want to keep it. The handler of an
+                    // earlier start is removed first, so each frame is delivered once.
+                    _videoDevice.NewFrame -= _liveViewHandler;
+                    _liveViewHandler = (sender, eventArgs) =>
                     {
                         using (Bitmap frame = (Bitmap)eventArgs.Frame.Clone())
                         {
                             OnFrameReceived?.Invoke(frame);
                         }
                     };
+                    _videoDevice.NewFrame += _liveViewHandler;
                     _videoDevice.Start();
                     return new CameraHandlerResult { Success = true, Data = null, Message = "Canlı görüntü başlatıldı." };
                 }
