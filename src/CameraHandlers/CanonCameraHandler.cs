@@ -5,6 +5,7 @@ using Canon.Eos.Framework.Internal.SDK;
 using Manager.LogHandlers;
 using System;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -239,13 +240,13 @@ namespace Manager.CameraHandlers
         /// <summary>
         /// A landscape file (width &gt; height) is turned 90° clockwise, so 1920x1080 becomes
         /// 1080x1920. Portrait and square files are rewritten with their orientation unchanged. The
-        /// save goes through a clone because GDI+ refuses to save a bitmap over the file it was
-        /// loaded from.
+        /// file is read into memory first because GDI+ keeps a file open, even through a clone,
+        /// while a bitmap loaded from it lives, and refuses to save over it.
         /// </summary>
         [LogAspect]
         public static void RotateImageIfNeeded(string filePath)
         {
-            using (var image = new Bitmap(filePath))
+            using (var image = new Bitmap(new MemoryStream(File.ReadAllBytes(filePath))))
             {
                 if (image.Width > image.Height)
                 {

@@ -3,6 +3,7 @@ using AForge.Video;
 using System;
 using Manager.LogHandlers;
 using System.Drawing;
+using System.IO;
 
 namespace Manager.CameraHandlers
 {
@@ -196,12 +197,12 @@ namespace Manager.CameraHandlers
 
         /// <summary>
         /// Same rule as the Canon version: a landscape file is turned 90° clockwise and saved back
-        /// to the same path through a clone.
+        /// to the same path, from a copy read into memory.
         /// </summary>
         [LogAspect]
         public static void RotateImageIfNeeded(string filePath)
         {
-            using (var image = new Bitmap(filePath))
+            using (var image = new Bitmap(new MemoryStream(File.ReadAllBytes(filePath))))
             {
                 if (image.Width > image.Height)
                 {
