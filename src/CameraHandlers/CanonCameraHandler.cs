@@ -112,7 +112,8 @@ namespace Manager.CameraHandlers
             try
             {
                 // A new manager is built on every call, so the device selection from an earlier
-                // Connect is not carried over.
+                // Connect is not carried over; the earlier manager's connections are closed first.
+                this.DeviceManager?.CloseAll();
                 this.DeviceManager = new CameraDeviceManager(null);
                 this.DeviceManager.DisableNativeDrivers = false;
                 this.DeviceManager.UseExperimentalDrivers = true;
@@ -157,10 +158,11 @@ namespace Manager.CameraHandlers
                 if (this.DeviceManager?.SelectedCameraDevice != null)
                 {
                     Edsdk.EdsCloseSession(this.DeviceManager.SelectedCameraDevice.AddressOf());
-                    Edsdk.EdsTerminateSDK();
                     Edsdk.EdsRelease(this.DeviceManager.SelectedCameraDevice.AddressOf());
                     this.DeviceManager.DisconnectCamera(this.DeviceManager.SelectedCameraDevice);
                     this.DeviceManager.CloseAll();
+                    // The SDK is shut down only once the camera is released and disconnected.
+                    Edsdk.EdsTerminateSDK();
                     // After this, every other call needs a fresh Connect.
                     this.DeviceManager = null;
                 }

@@ -54,7 +54,8 @@ namespace Manager.CameraHandlers
                 }
                 // The device is created here but not started. When 1920x1080 is not offered,
                 // _videoDevice stays assigned at its default resolution even though a failure is
-                // returned.
+                // returned. A device still running from an earlier Connect is stopped first.
+                _videoDevice?.SignalToStop();
                 _videoDevice = new VideoCaptureDevice(camera.MonikerString);
                 VideoCapabilities[] capabilities = _videoDevice.VideoCapabilities;
 
