@@ -255,9 +255,9 @@ namespace Manager.CameraHandlers
 
                     image.RotateFlip(RotateFlipType.Rotate90FlipNone);
                 }
-                using (Bitmap resizedImage = (Bitmap)image.Clone())
+                using (Bitmap imageCopy = (Bitmap)image.Clone())
                 {
-                    resizedImage.Save(filePath);
+                    imageCopy.Save(filePath);
                 }
             }
         }
