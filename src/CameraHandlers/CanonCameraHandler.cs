@@ -118,7 +118,7 @@ namespace Manager.CameraHandlers
                 this.DeviceManager.DisableNativeDrivers = false;
                 this.DeviceManager.UseExperimentalDrivers = true;
                 this.DeviceManager.StartInNewThread = false;
-                var eos = new EosFramework();
+                new EosFramework();
                 Edsdk.EdsInitializeSDK();
                 bool connected = this.DeviceManager.ConnectToCamera();
 
